@@ -1,0 +1,37 @@
+using Melnelin.Local.Client.Khaan;
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace Melnelin.Local.Client
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    if (!Melnelin.Local.Client.Utils.isSettlement)
+                    {
+                        Melnelin.Local.Client.Khaan.Databank.Settlement();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+
+            var f = new Listener();
+            f.ShowInTaskbar = false;
+            f.ControlBox = false;
+            f.StartPosition = FormStartPosition.Manual;
+            f.Location = new System.Drawing.Point(0, 0);
+
+            f.Text = "Ones Local Service";
+            f.ShowIcon = false;
+            f.WindowState = FormWindowState.Minimized;
+
+            f.ShowDialog();
+        }
+    }
+}
