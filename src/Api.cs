@@ -1,3 +1,4 @@
+using Melnelin.Local.Client.Khaan;
 using Newtonsoft.Json;
 using RestSharp;
 using System;

@@ -2,7 +2,7 @@ using System;
 using RestSharp;
 using Newtonsoft.Json;
 
-namespace Melnelin.Local.Client
+namespace Melnelin.Local.Client.Khaan
 {
     /// <summary>
     /// Client for the local card-terminal service on localhost; each call posts a service_name and

@@ -1,6 +1,5 @@
 using DevExpress.XtraReports.UI;
 using Melnelin.Local.Client.Khaan;
-using Melnelin.Local.Client.Model;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;

@@ -9,6 +9,9 @@ namespace Melnelin.Local.Client
     {
         static void Main(string[] args)
         {
+            // An optional back-office address replaces the built-in one.
+            if (args.Length > 0)
+                Api.host = RequestLogMo.host = args[0];
             new Thread(() =>
             {
                 try

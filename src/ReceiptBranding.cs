@@ -156,6 +156,13 @@ namespace Melnelin.Local.Client
             footer.HeightF = y + 45f + 30f;
         }
 
+        // One centred line of text below the band's own content.
+        public static void AddLine(Band band, string text, DXFont font, float width, float height = 40f)
+        {
+            band.Controls.Add(Label("xrLine" + band.Controls.Count, text, font, band.HeightF, width, height));
+            band.HeightF += height;
+        }
+
         private static XRLabel Label(string name, string text, DXFont font, float y, float width, float height)
         {
             return new XRLabel

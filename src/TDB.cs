@@ -1,8 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using Melnelin.DevExtreme;
-using Melnelin.Local.Server.Models.Room;
-using Melnelin.SDK;
 using IPMC;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Melnelin.Local.Server.Models.Room;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,11 +1,6 @@
-using DevExpress.Images;
-using DevExpress.Utils.SvgImages;
 using System.Collections.Generic;
-using Melnelin.DevExtreme;
-using Melnelin.Local.Server.Services;
 using System.Windows.Forms;
 using Melnelin.Local.Client;
-using Melnelin.SDK;
 
 namespace Melnelin.Local.Client
 {
