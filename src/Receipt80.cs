@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using DevExpress.Drawing;
 using DevExpress.Utils;
-using DevExpress.XtraPrinting.BarCode;
 using DevExpress.XtraReports.UI;
 
 namespace Melnelin.Local.Client
@@ -100,15 +99,7 @@ namespace Melnelin.Local.Client
                         ReceiptBranding.AddLine(footer, "Сугалаа: " + posAPI.LotteryNumber, bold, width);
                         ReceiptBranding.AddLine(footer, "Сугалааны дүн: " + Money(posAPI.LotteryPrice), font, width);
                     }
-                    footer.Controls.Add(new XRBarCode
-                    {
-                        Dpi = 254F,
-                        Symbology = new QRCodeGenerator(),
-                        Text = posAPI.QRData,
-                        LocationFloat = new PointFloat((width - 350F) / 2f, footer.HeightF),
-                        SizeF = new SizeF(350F, 350F),
-                    });
-                    footer.HeightF += 360F;
+                    ReceiptBranding.AddQrCode(footer, posAPI.QRData, 350f, width);
                 }
             }
 

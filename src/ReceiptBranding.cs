@@ -2,6 +2,7 @@ using System.Drawing;
 using DevExpress.Drawing;
 using DevExpress.Utils;
 using DevExpress.XtraPrinting;
+using DevExpress.XtraPrinting.BarCode;
 using DevExpress.XtraPrinting.Drawing;
 using DevExpress.XtraReports.UI;
 
@@ -161,6 +162,21 @@ namespace Melnelin.Local.Client
         {
             band.Controls.Add(Label("xrLine" + band.Controls.Count, text, font, band.HeightF, width, height));
             band.HeightF += height;
+        }
+
+        // A square QR code centred below the band's own content.
+        public static void AddQrCode(Band band, string data, float size, float width)
+        {
+            band.Controls.Add(new XRBarCode
+            {
+                Name = "xrQr" + band.Controls.Count,
+                Dpi = 254f,
+                Symbology = new QRCodeGenerator(),
+                Text = data,
+                LocationFloat = new PointFloat((width - size) / 2f, band.HeightF),
+                SizeF = new SizeF(size, size),
+            });
+            band.HeightF += size + 10f;
         }
 
         private static XRLabel Label(string name, string text, DXFont font, float y, float width, float height)

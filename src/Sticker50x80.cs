@@ -2,9 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using DevExpress.Drawing;
-using DevExpress.Utils;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraPrinting.BarCode;
 using DevExpress.XtraPrinting.Drawing;
 using DevExpress.XtraReports.UI;
 
@@ -53,17 +51,7 @@ namespace Melnelin.Local.Client
                 ReceiptBranding.AddLine(detail, "+ " + topping, font, Width);
             ReceiptBranding.AddLine(detail, $"{data.CurrentPage}/{data.TotalPages}", bold, Width);
             if (!string.IsNullOrEmpty(data.QrData))
-            {
-                detail.Controls.Add(new XRBarCode
-                {
-                    Dpi = 254F,
-                    Symbology = new QRCodeGenerator(),
-                    Text = data.QrData,
-                    LocationFloat = new PointFloat((Width - 200F) / 2f, detail.HeightF),
-                    SizeF = new SizeF(200F, 200F),
-                });
-                detail.HeightF += 210F;
-            }
+                ReceiptBranding.AddQrCode(detail, data.QrData, 200f, Width);
             ReceiptBranding.AddLine(detail, data.Website, font, Width);
         }
     }
