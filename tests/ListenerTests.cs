@@ -65,6 +65,7 @@ namespace Melnelin.Local.Client.Tests
         {
             string folder = Path.Combine(Printed, printer);
             WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder).Length >= count);
+            Thread.Sleep(300); // the last file may still be being written
             return Directory.GetFiles(folder).OrderBy(f => f).Select(File.ReadAllText).ToArray();
         }
 
