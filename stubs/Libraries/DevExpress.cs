@@ -26,7 +26,7 @@ namespace DevExpress.Utils
 
 namespace DevExpress.Drawing
 {
-    public enum DXFontStyle { Regular, Bold, Italic }
+    public enum DXFontStyle { Regular, Bold }
 
     public class DXFont
     {
@@ -48,7 +48,7 @@ namespace DevExpress.Drawing
 
 namespace DevExpress.XtraPrinting
 {
-    public enum TextAlignment { TopLeft, TopCenter, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAlignment { TopLeft, MiddleLeft, MiddleCenter, MiddleRight }
     public enum ImageSizeMode { ZoomImage }
     public enum ImageAlignment { MiddleCenter }
 
