@@ -203,18 +203,22 @@ namespace Melnelin.Local.Client
         {
             var key = $"{stickerData.OrderNumber}_{stickerData.CurrentPage}";
 
-            if (_recentStickerJobs.TryGetValue(key, out var queuedAt) &&
-                DateTime.Now - queuedAt < StickerDedupWindow)
+            // Check and record under one lock, so two requests at once can't both pass
+            lock (_recentStickerJobs)
             {
-                PrintLogger.Warn("DEDUP",
-                    $"Duplicate sticker ignored: Order #{stickerData.OrderNumber} page {stickerData.CurrentPage} " +
-                    $"(already queued {(DateTime.Now - queuedAt).TotalSeconds:F1}s ago)");
-                return true;
-            }
+                if (_recentStickerJobs.TryGetValue(key, out var queuedAt) &&
+                    DateTime.Now - queuedAt < StickerDedupWindow)
+                {
+                    PrintLogger.Warn("DEDUP",
+                        $"Duplicate sticker ignored: Order #{stickerData.OrderNumber} page {stickerData.CurrentPage} " +
+                        $"(already queued {(DateTime.Now - queuedAt).TotalSeconds:F1}s ago)");
+                    return true;
+                }
 
-            // First time
-            _recentStickerJobs[key] = DateTime.Now;
-            return false;
+                // First time
+                _recentStickerJobs[key] = DateTime.Now;
+                return false;
+            }
         }
 
         /// <summary>
@@ -254,7 +258,8 @@ namespace Melnelin.Local.Client
 
             _runThread = true;
             ThreadStart listenerStart = new ThreadStart(Init);
-            new Thread(listenerStart).Start();
+            // Background, so closing the window ends the process and frees the port
+            new Thread(listenerStart) { IsBackground = true }.Start();
 
             // ================================================================
             // DEDUP CACHE CLEANUP TASK — runs every 60s
@@ -497,7 +502,7 @@ namespace Melnelin.Local.Client
                 else if (string.Concat(context.Request.Headers["print"]) != string.Empty)
                 {
                     printer = context.Request.Headers["Print"].ToString();
-                    novat = context.Request.Headers["Novat"].ToString();
+                    novat = context.Request.Headers["Novat"] ?? novat;
                     try
                     {
                         if (!string.IsNullOrEmpty(body))
@@ -634,6 +639,7 @@ namespace Melnelin.Local.Client
                 {
                     RequestLogMo.request(ex.Message, sale, printerName);
                     Console.WriteLine("Failed to print: " + ex.Message);
+                    throw;
                 }
             }
 
@@ -670,24 +676,26 @@ namespace Melnelin.Local.Client
         {
             try
             {
-                LocalPrintServer printServer = new LocalPrintServer();
-                PrintQueue queue = printServer.GetPrintQueue(printerName);
-
-                // Refresh to get current status from printer
-                queue.Refresh();
-
-                // Cancel all jobs currently in the queue
-                if (queue.NumberOfJobs > 0)
+                using (LocalPrintServer printServer = new LocalPrintServer())
+                using (PrintQueue queue = printServer.GetPrintQueue(printerName))
                 {
-                    foreach (var job in queue.GetPrintJobInfoCollection())
+                    // Refresh to get current status from printer
+                    queue.Refresh();
+
+                    // Cancel the stuck jobs (older than JobTtl); jobs still spooling are kept
+                    if (queue.NumberOfJobs > 0)
                     {
-                        try
+                        foreach (var job in queue.GetPrintJobInfoCollection())
                         {
-                            job.Cancel();
-                        }
-                        catch (Exception jobEx)
-                        {
-                            PrintLogger.Warn(printerName, $"Failed to cancel job {job.JobIdentifier}: {jobEx.Message}");
+                            if (DateTime.UtcNow - job.TimeJobSubmitted < JobTtl) continue;
+                            try
+                            {
+                                job.Cancel();
+                            }
+                            catch (Exception jobEx)
+                            {
+                                PrintLogger.Warn(printerName, $"Failed to cancel job {job.JobIdentifier}: {jobEx.Message}");
+                            }
                         }
                     }
                 }

@@ -157,20 +157,24 @@ namespace Melnelin.Local.Client
             string key = $"{stickerData.OrderNumber}_{stickerData.CurrentPage}";
             DateTime lastRequest;
 
-            // Check 1: Same sticker printed recently?
-            if (_recentStickerJobs.TryGetValue(key, out lastRequest))
+            // Check and record under one lock, so two requests at once can't both pass
+            lock (_recentStickerJobs)
             {
-                if ((DateTime.Now - lastRequest) < StickerDedupWindow)
+                // Check 1: Same sticker printed recently?
+                if (_recentStickerJobs.TryGetValue(key, out lastRequest))
                 {
-                    PrintLogger.Warn("DEDUP", $"Duplicate sticker ignored: Order #{stickerData.OrderNumber} page {stickerData.CurrentPage} " +
-                        $"(already queued {(DateTime.Now - lastRequest).TotalSeconds:F1}s ago)");
-                    return true;
+                    if ((DateTime.Now - lastRequest) < StickerDedupWindow)
+                    {
+                        PrintLogger.Warn("DEDUP", $"Duplicate sticker ignored: Order #{stickerData.OrderNumber} page {stickerData.CurrentPage} " +
+                            $"(already queued {(DateTime.Now - lastRequest).TotalSeconds:F1}s ago)");
+                        return true;
+                    }
                 }
-            }
 
-            // Record this request
-            _recentStickerJobs[key] = DateTime.Now;
-            return false;
+                // Record this request
+                _recentStickerJobs[key] = DateTime.Now;
+                return false;
+            }
         }
 
 
@@ -216,7 +220,8 @@ namespace Melnelin.Local.Client
             InitializeComponent();
             _runThread = true;
 
-            Thread th = new Thread(new ThreadStart(Init));
+            // Background, so closing the window ends the process and frees the port
+            Thread th = new Thread(new ThreadStart(Init)) { IsBackground = true };
             th.Start();
 
             // Cleanup dedup cache periodically (every 60 seconds)
@@ -460,7 +465,7 @@ namespace Melnelin.Local.Client
                 else if (context.Request.Headers["print"] + "" != string.Empty)
                 {
                     printer = context.Request.Headers["Print"].ToString();
-                    Novat = context.Request.Headers["Novat"].ToString();
+                    Novat = context.Request.Headers["Novat"] ?? Novat;
                     try
                     {
                         if (!string.IsNullOrEmpty(postData))
@@ -578,6 +583,7 @@ namespace Melnelin.Local.Client
                 {
                     RequestLogMo.request(ex.Message, sale, printerName);
                     Console.WriteLine("Failed to print: " + ex.Message);
+                    throw;
                 }
             }
         }
@@ -608,20 +614,23 @@ namespace Melnelin.Local.Client
             }
         }
 
-        // Clear pending print jobs from Windows spooler before starting a new batch.
-        // This prevents duplicate/stuck jobs from accumulating.
+        // Clear stuck jobs (older than JobTtl) from Windows spooler before starting a new batch.
+        // This prevents duplicate/stuck jobs from accumulating; jobs still spooling are kept.
         private void ClearPrintQueue(string printerName)
         {
             try
             {
-                LocalPrintServer server = new LocalPrintServer();
-                PrintQueue queue = server.GetPrintQueue(printerName);
-                queue.Refresh();
-                if (queue.NumberOfJobs > 0)
+                using (LocalPrintServer server = new LocalPrintServer())
+                using (PrintQueue queue = server.GetPrintQueue(printerName))
                 {
-                    foreach (PrintSystemJobInfo job in queue.GetPrintJobInfoCollection())
+                    queue.Refresh();
+                    if (queue.NumberOfJobs > 0)
                     {
-                        try { job.Cancel(); } catch (Exception ex) { PrintLogger.Warn(printerName, $"Failed to cancel job {job.JobIdentifier}: {ex.Message}"); }
+                        foreach (PrintSystemJobInfo job in queue.GetPrintJobInfoCollection())
+                        {
+                            if (DateTime.UtcNow - job.TimeJobSubmitted < JobTtl) continue;
+                            try { job.Cancel(); } catch (Exception ex) { PrintLogger.Warn(printerName, $"Failed to cancel job {job.JobIdentifier}: {ex.Message}"); }
+                        }
                     }
                 }
             }

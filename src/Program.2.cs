@@ -11,15 +11,17 @@ namespace Melnelin.Local.Client
         {
             try
             {
-                // Settlement runs only when the flag is false; any exception is swallowed so the
+                // Settlement runs only when the flag is false; a failure is logged and the
                 // listener still opens.
                 if (!Utils.isSettlement)
                 {
-                    Databank.Settlement();
+                    MyResult settled = Databank.Settlement();
+                    if (!settled.status) PrintLogger.Warn("SYSTEM", "Khaan settlement failed: " + settled.message);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                PrintLogger.Error("SYSTEM", "✗ Khaan settlement failed: " + ex.Message, ex);
             }
             Listener listener = new Listener()
             {

@@ -18,10 +18,11 @@ namespace Melnelin.Local.Client
                 {
                     if (!Melnelin.Local.Client.Utils.isSettlement)
                     {
-                        Melnelin.Local.Client.Khaan.Databank.Settlement();
+                        MyResult settled = Melnelin.Local.Client.Khaan.Databank.Settlement();
+                        if (!settled.status) PrintLogger.Warn("SYSTEM", "Khaan settlement failed: " + settled.message);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex) { PrintLogger.Error("SYSTEM", "✗ Khaan settlement failed: " + ex.Message, ex); }
             }) { IsBackground = true }.Start();
 
             var f = new Listener();

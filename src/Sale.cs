@@ -25,13 +25,13 @@ public class Sale
     public string CustomerCode { set; get; }
     public string CustomerName { set; get; }
     /// <summary>
-    /// Chooses the receipt heading: the first text only when both CustomerCode and Name are empty.
+    /// Chooses the receipt heading: the first text only when both CustomerCode and CustomerName are empty.
     /// </summary>
     public string BillCustomerType
     {
         get
         {
-            if (string.IsNullOrEmpty(CustomerCode) && string.IsNullOrEmpty(Name))
+            if (string.IsNullOrEmpty(CustomerCode) && string.IsNullOrEmpty(CustomerName))
             {
                 return "ИРГЭН ТАНД ОЧИХ БАРИМТ";
             }

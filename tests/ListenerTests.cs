@@ -103,9 +103,11 @@ namespace Melnelin.Local.Client.Tests
         {
             Sale sale = Sale.CreateData();
             sale.printCount = 1;
+            sale.CustomerCode = sale.CustomerName = null; // an individual, at the same merchant
             Post(JsonConvert.SerializeObject(sale), "print", "Kitchen80", "Novat", "true");
 
             string copy = Prints("Kitchen80", 1)[0];
+            Assert.Contains("ИРГЭН ТАНД ОЧИХ БАРИМТ", copy);
             Assert.Contains("Нийт үнэ: | 10", copy);
             Assert.DoesNotContain("НӨАТ", copy);
             Assert.DoesNotContain("ДДТД", copy);
@@ -116,7 +118,7 @@ namespace Melnelin.Local.Client.Tests
         {
             Sale sale = Sale.CreateData();
             sale.printCount = 1;
-            Post(JsonConvert.SerializeObject(sale), "print", "Pos58", "Novat", "true");
+            Assert.True((bool)Post(JsonConvert.SerializeObject(sale), "print", "Pos58")["status"]); // no Novat header
 
             string copy = Prints("Pos58", 1)[0];
             Assert.Contains("in 460x150]", copy);

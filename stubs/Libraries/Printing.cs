@@ -4,17 +4,21 @@ using System.Collections.Generic;
 
 namespace System.Printing
 {
-    public class LocalPrintServer
+    public class LocalPrintServer : IDisposable
     {
+        public void Dispose() { }
+
         public PrintQueue GetPrintQueue(string printerName)
         {
             return new PrintQueue();
         }
     }
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
         private readonly List<PrintSystemJobInfo> jobs = new List<PrintSystemJobInfo>();
+
+        public void Dispose() { }
 
         public int NumberOfJobs => jobs.Count;
 
@@ -29,6 +33,8 @@ namespace System.Printing
     public class PrintSystemJobInfo
     {
         public int JobIdentifier { get; set; }
+
+        public DateTime TimeJobSubmitted { get; set; }
 
         public void Cancel() { }
     }
