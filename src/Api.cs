@@ -143,8 +143,8 @@ namespace Melnelin.Local.Client
         }
 
         /// <summary>
-        /// Any failure, including the retried call, is swallowed, so callers never learn whether
-        /// the purchase record reached the server.
+        /// Any failure, including the retried call, is written to the local log and not thrown, so
+        /// the terminal's answer still reaches the caller.
         /// </summary>
         public static void IPPOSPurchaseCreate(IPPOSPurchase purchase, bool isRecurse = true)
         {
@@ -162,14 +162,19 @@ namespace Melnelin.Local.Client
                     setToken();
                     IPPOSPurchaseCreate(purchase, false);
                 }
+                else if (!result.status)
+                {
+                    throw new Exception(result.message);
+                }
             }
             catch (Exception e)
             {
+                PrintLogger.Error("API", "✗ ippos/purchase record for sale " + purchase.memberSaleId + " failed: " + e.Message, e);
             }
         }
 
         /// <summary>
-        /// Same single-retry-on-401 pattern as IPPOSPurchaseCreate; errors are swallowed.
+        /// Same single-retry-on-401 pattern as IPPOSPurchaseCreate; errors are logged.
         /// </summary>
         public static void IPPOSDatabank(Databank.DatabankRespBody resp, bool isRecurse = true)
         {
@@ -187,9 +192,14 @@ namespace Melnelin.Local.Client
                     setToken();
                     IPPOSDatabank(resp, false);
                 }
+                else if (!result.status)
+                {
+                    throw new Exception(result.message);
+                }
             }
             catch (Exception e)
             {
+                PrintLogger.Error("API", "✗ ippos/databank record for sale " + resp.memberSaleId + " failed: " + e.Message, e);
             }
         }
 

@@ -253,10 +253,11 @@ namespace Melnelin.Local.Client.Khaan
             }
             catch (Exception e)
             {
-                // A fresh body is posted without memberSaleId, so failure records from the catch
-                // can't be tied to the sale.
+                // A fresh body is posted, tied to the sale as a declined one.
                 DatabankResp er = new DatabankResp();
                 er.response = new DatabankRespBody();
+                er.response.memberSaleId = saleId;
+                er.response.status = 2;
                 if (resp == null || resp.response == null)
                 {
                     er.response.response_msg = e.Message;

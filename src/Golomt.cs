@@ -45,8 +45,6 @@ namespace Melnelin.Local.Client
                     // Timeout in milliseconds
                     throw new Exception("Exception during Exchange: " + dcConnect.ErrorDescription);
                 }
-                // Resources are freed only on the success path; the throws above skip this call.
-                dcConnect.FreeResources();
                 if (replyPacket.Status != 1)
                 {
                     throw new Exception("Error reason:" + replyPacket.TextResponse);
@@ -55,6 +53,10 @@ namespace Melnelin.Local.Client
             catch (Exception e)
             {
                 throw new Exception(e.Message);
+            }
+            finally
+            {
+                dcConnect.FreeResources();
             }
         }
         public static MyResult Settlement()//SETTLEMENT
@@ -78,7 +80,6 @@ namespace Melnelin.Local.Client
                 {
                     return MyResult.error(false, "Exception during DCExchange: " + dcConnect.ErrorDescription);
                 }
-                dcConnect.FreeResources();
                 if (replyPacket.Status != 1)
                 {
                     return MyResult.error(false, "Settlement Failed error code:" + replyPacket.TextResponse);
@@ -90,6 +91,10 @@ namespace Melnelin.Local.Client
             catch (Exception e)
             {
                 return MyResult.error(false, e.Message);
+            }
+            finally
+            {
+                dcConnect.FreeResources();
             }
         }
         /// <summary>
@@ -129,7 +134,6 @@ namespace Melnelin.Local.Client
                 {
                     throw new Exception("Exception during DCExchange: " + dcConnect.ErrorDescription);
                 }
-                dcConnect.FreeResources();
                 purchaseResp = new GolomtPurchaseResp()
                 {
                     status = replyPacket.Status,
@@ -183,6 +187,10 @@ namespace Melnelin.Local.Client
                     status = 0,
                     TextResponse = e.Message
                 };
+            }
+            finally
+            {
+                dcConnect.FreeResources();
             }
         }
         public class GolomtPurchaseResp

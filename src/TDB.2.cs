@@ -50,8 +50,8 @@ namespace Melnelin.Local.Client {
                     Settlement();
                 }
                 // If the device returns text that is not valid JSON, this throws before result is
-                // set. The recovery attempt in the catch block then fails on the null result and
-                // is swallowed, so no record is written for that attempt.
+                // set. The recovery attempt in the catch block then records the failure without
+                // the device's data.
                 result = JsonConvert.DeserializeObject<TDBResp>(InitDevice().PurchaseF(amount));
                 var posPurchase = result.toIPPOSPurchase();
                 // Type 0 marks a purchase in the back-end record and type 1 marks a void. Records
@@ -67,6 +67,7 @@ namespace Melnelin.Local.Client {
                 // to the message. Any failure here is ignored so the caller always gets a response
                 // object.
                 try {
+                    result = result ?? new TDBResp();
                     var posPurchase = result.toIPPOSPurchase();
                     posPurchase.type = 0;
                     posPurchase.message = TDBResp.getMessage(result.code, result.message) + "-" + ex.Message;
@@ -97,6 +98,7 @@ namespace Melnelin.Local.Client {
             }
             catch (Exception ex) {
                 try {
+                    result = result ?? new TDBResp();
                     var posPurchase = result.toIPPOSPurchase();
                     posPurchase.type = 1;
                     posPurchase.message = TDBResp.getMessage(result.code, result.message) + "-" + ex.Message;
@@ -222,12 +224,13 @@ namespace Melnelin.Local.Client {
         /// <summary>
         /// Turns a terminal response code into a Mongolian message for staff. For code "1", the raw
         /// message is searched for known connection and smart-card error texts to pick a more
-        /// specific message. The Contains calls throw if message is null.
+        /// specific message. A null message reads as empty.
         /// </summary>
         public static string getMessage(string code, string message = "") {
             switch (code) {
                 case "0": { return "Гүйлгээ амжилттай хийгдлээ"; }
                 case "1": {
+                        message = message ?? "";
                         if (message.Contains("connected host has failed")) { return "Банкны сервертэй холбогдож чадсангүй!"; }
                         else if (message.Contains("SCARD_E_TIMEOUT")) { return "Картын гүйлгээ хийх явц хэтэрхий удаан байсан тул цуцлагдлаа!"; }
                         else if (message.Contains("SCARD_E_READER_UNAVAILABLE")) { return "Банкны төхөөрөмжтэй холболт хийж чадсангүй."; }

@@ -66,10 +66,11 @@ namespace Melnelin.Local.Client
             }
             catch (Exception ex)
             {
-                // A second save attempt with the exception text appended. Its own failure is
-                // ignored, so the caller always gets a response.
+                // A second save attempt with the exception text appended, also when the device
+                // gave no result. Its own failure is ignored, so the caller always gets a response.
                 try //Алдаа гарвал Нөөц хадгалах
                 {
+                    result = result ?? new TDBResp();
                     var payment = result.toIPPOSPurchase();
                     payment.type = 0;
                     payment.message = TDBResp.getMessage(result.code, result.message) + "-" + ex.Message;
@@ -107,6 +108,7 @@ namespace Melnelin.Local.Client
             {
                 try //Алдаа гарвал Нөөц хадгалах
                 {
+                    result = result ?? new TDBResp();
                     var payment = result.toIPPOSPurchase();
                     payment.type = 1;
                     payment.message = TDBResp.getMessage(result.code, result.message) + "-" + ex.Message;

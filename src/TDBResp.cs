@@ -75,7 +75,7 @@ namespace Melnelin.Local.Client
 
         /// <summary>
         /// Codes are matched as exact strings, so "00" or " 0" fall to the default. The message is
-        /// read only for code "1" and must not be null then.
+        /// read only for code "1"; a null one reads as empty.
         /// </summary>
         public static String getMessage(String code, String message = "") {
             switch (code)
@@ -83,6 +83,7 @@ namespace Melnelin.Local.Client
                 case "0":
                     return "Гүйлгээ амжилттай хийгдлээ";
                 case "1":
+                    message = message ?? "";
                     // Case-sensitive substring checks; the first match wins.
                     if (message.Contains("connected host has failed"))
                     {
