@@ -624,10 +624,10 @@ namespace Melnelin.Local.Client
             return Newtonsoft.Json.JsonConvert.SerializeObject(resp);
         }
 
-        private void PrintReceipt(Sale sale, string printerName, bool isFisrt = false, bool noVat = false)
+        private void PrintReceipt(Sale sale, string printerName, bool isFirst = false, bool noVat = false)
         {
             using (DevExpress.XtraReports.UI.ReportPrintTool reportPrint = new DevExpress.XtraReports.UI.ReportPrintTool(
-                printerName == "Pos58" ? LoadReceiptReport58(sale, isFisrt) : LoadReceiptReport80(sale, isFisrt, noVat), false))
+                printerName == "Pos58" ? LoadReceiptReport58(sale, isFirst) : LoadReceiptReport80(sale, isFirst, noVat), false))
             {
                 try
                 {

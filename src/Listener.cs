@@ -115,7 +115,7 @@ namespace Melnelin.Local.Client
                             catch (Exception ex)
                             {
                                 PrintLogger.Error(job.PrinterName, $"✗ Print job {job.JobId} failed: {ex.Message}", ex);
-                                RequestLogMo.request(ex.Message + "" + job.Data?.ToString(), null, job.PrinterName);
+                                RequestLogMo.request(ex.Message + job.Data?.ToString(), null, job.PrinterName);
                                 // Continue processing next job instead of stopping the whole queue
                             }
                         }
@@ -187,7 +187,7 @@ namespace Melnelin.Local.Client
                 try
                 {
                     var cutoff = DateTime.Now - TimeSpan.FromTicks(StickerDedupWindow.Ticks * 2);
-                    var keysToRemove = new System.Collections.Generic.List<string>();
+                    var keysToRemove = new List<string>();
 
                     foreach (var kvp in _recentStickerJobs)
                     {
@@ -356,7 +356,7 @@ namespace Melnelin.Local.Client
                     if (resp.code.Trim() == "0" || resp.code.Trim() == "95")
                     {
                         status = true;
-                        Api.MemberSalePay(saleId, (resp.amount), paymentType, true);
+                        Api.MemberSalePay(saleId, resp.amount, paymentType, true);
                     }
                     else if (resp.code.Trim() == "94")
                     {
@@ -381,8 +381,7 @@ namespace Melnelin.Local.Client
                     double amount = double.Parse(context.Request.Headers["amount"]);
                     if (lastSale != null)
                     {
-                        var saleid = lastSale.id;
-                        if (saleid.ToString() == saleId && lastSale.orderStatus >= 5)
+                        if (lastSale.id.ToString() == saleId && lastSale.orderStatus >= 5)
                         {
                             SendResponse(context.Response, MyResult.success(true, "", null).toString());
                             return;
@@ -428,8 +427,7 @@ namespace Melnelin.Local.Client
                         throw new Exception(khaanPing.message + " --" + port);
                     if (lastSale != null)
                     {
-                        var saleid = lastSale.id;
-                        if (saleid.ToString() == saleId && lastSale.orderStatus >= 5)
+                        if (lastSale.id.ToString() == saleId && lastSale.orderStatus >= 5)
                         {
                             SendResponse(context.Response, MyResult.success(true, "", null).toString());
                             return;
@@ -567,11 +565,11 @@ namespace Melnelin.Local.Client
             return JsonConvert.SerializeObject(resp);
         }
 
-        private void PrintReceipt(Sale sale, string printerName, bool isFisrt = false, bool noVat = false)
+        private void PrintReceipt(Sale sale, string printerName, bool isFirst = false, bool noVat = false)
         {
             using (ReportPrintTool printTool = new ReportPrintTool(printerName == "Pos58"
-                ? LoadReceiptReport58(sale, isFirst: isFisrt)
-                : LoadReceiptReport80(sale, isFirst: isFisrt, noVat: noVat), false))
+                ? LoadReceiptReport58(sale, isFirst: isFirst)
+                : LoadReceiptReport80(sale, isFirst: isFirst, noVat: noVat), false))
             {
                 try
                 {
@@ -639,26 +637,22 @@ namespace Melnelin.Local.Client
 
         private IReport LoadReceiptReport80(Sale sale, bool isFirst = false, bool noVat = false)
         {
-            Receipt80 reportObject = new Receipt80(sale, isFirst, noVat);
-            return reportObject;
+            return new Receipt80(sale, isFirst, noVat);
         }
 
         private IReport LoadReceiptReport58(Sale sale, bool isFirst = false)
         {
-            Receipt58 reportObject = new Receipt58(sale, isFirst);
-            return reportObject;
+            return new Receipt58(sale, isFirst);
         }
 
         private IReport LoadSettlementReport(string data)
         {
-            var report = new ReceiptSettlement(data);
-            return report;
+            return new ReceiptSettlement(data);
         }
 
         private IReport LoadStickerReport(StickerData stickerData)
         {
-            Sticker50x80 reportObject = new Sticker50x80(stickerData);
-            return reportObject;
+            return new Sticker50x80(stickerData);
         }
 
         #region
