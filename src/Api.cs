@@ -93,15 +93,15 @@ namespace Melnelin.Local.Client
         {
             try
             {
-                SalePayBody bodys = new SalePayBody();
-                bodys.memberSaleId = membersaleId;
-                bodys.paymentType = paymentType;
-                bodys.price = price;
+                SalePayBody body = new SalePayBody();
+                body.memberSaleId = membersaleId;
+                body.paymentType = paymentType;
+                body.price = price;
                 var client = new RestClient(host + "member/sale/pay");
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
                 request.AddHeader("Authorization", String.Format("Bearer {0}", token));
-                request.AddParameter("application/json", JsonConvert.SerializeObject(bodys), ParameterType.RequestBody);
+                request.AddParameter("application/json", JsonConvert.SerializeObject(body), ParameterType.RequestBody);
                 var response = client.Execute(request);
                 // A non-JSON or empty body leaves result null, and the status check below then
                 // throws into the catch, which turns it into a failed MyResult.

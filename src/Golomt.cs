@@ -31,7 +31,7 @@ namespace Melnelin.Local.Client
             ISAPacket requestPacket = new SAPacket(); 
             ISAPacket replyPacket = new SAPacket();
 
-            requestPacket.OperationCode = (int)Golomt.TransactionType.Check_Connection;
+            requestPacket.OperationCode = (int)TransactionType.Check_Connection;
             requestPacket.TerminalID = terminalId;
             try
             {
@@ -40,7 +40,7 @@ namespace Melnelin.Local.Client
                     throw new Exception("Exception during InitResource: " + dcConnect.ErrorDescription);
                 }
                 // 5000 * 1000 is 5,000,000 ms, about 83 minutes.
-                if (dcConnect.Exchange(ref requestPacket, ref replyPacket, (uint)(5000 * 1000)) != 0)
+                if (dcConnect.Exchange(ref requestPacket, ref replyPacket, 5000 * 1000) != 0)
                 {
                     // Timeout in milliseconds
                     throw new Exception("Exception during Exchange: " + dcConnect.ErrorDescription);
@@ -65,7 +65,7 @@ namespace Melnelin.Local.Client
             ISAPacket requestPacket = new SAPacket();// Used for Reading packet information sent to POS
             ISAPacket replyPacket = new SAPacket();// Used for Reading packet information received from POS
 
-            requestPacket.OperationCode = (int)Golomt.TransactionType.EODTotal;
+            requestPacket.OperationCode = (int)TransactionType.EODTotal;
             requestPacket.TerminalID = terminalId;
             // Runs outside the try, so a failed check throws rather than returning an error
             // result.
@@ -76,7 +76,7 @@ namespace Melnelin.Local.Client
                 {
                     return MyResult.error(false, "Exception during InitResource: " + dcConnect.ErrorDescription);
                 }
-                if (dcConnect.Exchange(ref requestPacket, ref replyPacket, (uint)(5000 * 1000)) != 0) // Timeout in milliseconds
+                if (dcConnect.Exchange(ref requestPacket, ref replyPacket, 5000 * 1000) != 0) // Timeout in milliseconds
                 {
                     return MyResult.error(false, "Exception during DCExchange: " + dcConnect.ErrorDescription);
                 }
@@ -117,7 +117,7 @@ namespace Melnelin.Local.Client
             DCLink dcConnect = new DCLink();// Used for DCLink Methods
             ISAPacket requestPacket = new SAPacket();// Used for Reading packet information sent to POS
             ISAPacket replyPacket = new SAPacket();  // Used for Reading packet information received from POS
-            requestPacket.OperationCode = (int)Golomt.TransactionType.Purchase;
+            requestPacket.OperationCode = (int)TransactionType.Purchase;
             requestPacket.TerminalID = terminalId;
             try
             {
@@ -130,7 +130,7 @@ namespace Melnelin.Local.Client
                     throw new Exception("Exception during InitResource: " + dcConnect.ErrorDescription);
                 }
                 #region DC Transaction
-                if (dcConnect.Exchange(ref requestPacket, ref replyPacket, (uint)(5000 * 1000)) != 0) // Timeout in milliseconds
+                if (dcConnect.Exchange(ref requestPacket, ref replyPacket, 5000 * 1000) != 0) // Timeout in milliseconds
                 {
                     throw new Exception("Exception during DCExchange: " + dcConnect.ErrorDescription);
                 }

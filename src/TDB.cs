@@ -1,9 +1,6 @@
 using System;
-using System.Data.SqlClient;
 using IPMC;
-using Microsoft.Win32;
 using Newtonsoft.Json;
-using FontStyle = System.Drawing.FontStyle;
 
 namespace Melnelin.Local.Client
 {
@@ -77,7 +74,7 @@ namespace Melnelin.Local.Client
                     payment.memberSaleId = saleId;
                     Api.IPPOSPurchaseCreate(payment, true);
                 }
-                catch (Exception dabException) { }
+                catch (Exception) { }
 
                 // "-" maps to the default text in getMessage, and toIPPOSPurchase turns it into
                 // code 9999.
@@ -115,7 +112,7 @@ namespace Melnelin.Local.Client
                     payment.memberSaleId = saleId;
                     Api.IPPOSPurchaseCreate(payment, true);
                 }
-                catch (Exception dabException) { }
+                catch (Exception) { }
 
                 return new TDBResp
                 {
@@ -158,9 +155,8 @@ namespace Melnelin.Local.Client
                     System.IO.Directory.Delete(folder, true);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e.Message.ToString();
             }
         }
     }
