@@ -16,9 +16,9 @@ namespace Melnelin.Local.Client
             {
                 try
                 {
-                    if (!Melnelin.Local.Client.Utils.isSettlement)
+                    if (!Utils.isSettlement)
                     {
-                        MyResult settled = Melnelin.Local.Client.Khaan.Databank.Settlement();
+                        MyResult settled = Databank.Settlement();
                         if (!settled.status) PrintLogger.Warn("SYSTEM", "Khaan settlement failed: " + settled.message);
                     }
                 }

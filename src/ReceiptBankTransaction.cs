@@ -29,7 +29,7 @@ namespace Melnelin.Local.Client
         private DevExpress.XtraReports.UI.XRTableRow xrCopyRow;
         private DevExpress.XtraReports.UI.XRTableCell xrCopy;
 
-        public ReceiptBankTransaction(BankTransaction databank, float width = 0)
+        public ReceiptBankTransaction(BankTransaction bankTransaction, float width = 0)
         {
             InitializeComponent();
 
@@ -73,12 +73,12 @@ namespace Melnelin.Local.Client
             }
 
             // "#" rounds to a whole number, and zero prints as an empty cell.
-            xrAmount.Text = databank.Amount.ToString("#");
-            xrAuthCode.Text = databank.Auth_code;
-            xrCardNum.Text = databank.Pan;
-            xrMode.Text = databank.Entry_mode;
-            xrRRN.Text = databank.Rrn;
-            xrTerminal.Text = databank.Terminal_id;
+            xrAmount.Text = bankTransaction.Amount.ToString("#");
+            xrAuthCode.Text = bankTransaction.Auth_code;
+            xrCardNum.Text = bankTransaction.Pan;
+            xrMode.Text = bankTransaction.Entry_mode;
+            xrRRN.Text = bankTransaction.Rrn;
+            xrTerminal.Text = bankTransaction.Terminal_id;
         }
 
         private static void SetWeights(DevExpress.XtraReports.UI.XRTableCell[] cells)

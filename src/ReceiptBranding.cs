@@ -14,7 +14,7 @@ namespace Melnelin.Local.Client
         // Height of the logo picture box, in report units (254 DPI).
         private const float LogoHeight = 150f;
         // Millimetres to report units (1/254 inch = 0.1 mm).
-        private const float LogoGap = 10f;
+        private const float MillimetresToUnits = 10f;
 
         // Loaded once from the embedded receipt logo png.
         private static Image _logo;
@@ -128,7 +128,7 @@ namespace Melnelin.Local.Client
             using (var bmp = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(bmp))
             {
-                // Measured in mm; × LogoGap (10) converts to 254-DPI units, then 4 is added.
+                // Measured in mm; × MillimetresToUnits (10) converts to 254-DPI units, then 4 is added.
                 // Example: 12.5 mm gives 125 + 4 = 129.
                 g.PageUnit = GraphicsUnit.Millimeter;
                 // GenericTypographic drops GDI's extra padding. MeasureTrailingSpaces keeps the
@@ -137,7 +137,7 @@ namespace Melnelin.Local.Client
                 {
                     FormatFlags = StringFormatFlags.MeasureTrailingSpaces
                 };
-                return g.MeasureString(text, font, PointF.Empty, sf).Width * LogoGap + 4f;
+                return g.MeasureString(text, font, PointF.Empty, sf).Width * MillimetresToUnits + 4f;
             }
         }
 

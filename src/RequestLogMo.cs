@@ -39,7 +39,7 @@ namespace Melnelin.Local.Client
             {
                 RequestLogMo requestLogMo = new RequestLogMo();
                 requestLogMo.date = DateTime.Now;
-                requestLogMo.data = JsonConvert.SerializeObject(sale).ToString();
+                requestLogMo.data = JsonConvert.SerializeObject(sale);
                 requestLogMo.username = "printer";
                 // The note is concatenated with no separators, so readers of the log must split
                 // the version and printer name themselves.
@@ -49,8 +49,7 @@ namespace Melnelin.Local.Client
                 client.Timeout = -1;
                 var request = new RestRequest(Method.POST);
                 request.AddParameter("application/json", JsonConvert.SerializeObject(requestLogMo), ParameterType.RequestBody);
-                var response = client.Execute(request);
-                MyResult result = JsonConvert.DeserializeObject<MyResult>(response.Content);
+                client.Execute(request);
             }
             catch (Exception e)
             {
